@@ -308,14 +308,15 @@ namespace SqlAssist
 					fetBuf = defBuf + i * defRowSize;
 					for (j = 0; j < defCnt; j++)
 					{
-						// A width of 0 marks an integer column, which does not advance the write
-						// position; string columns take their declared width.
+						// A width of 0 marks an integer column, which takes the 4 bytes of an int;
+						// string columns take their declared width.
 						if (defArr[j] == 0)
 						{
 							// NULL values leave the buffer untouched, so the caller sees whatever
 							// it put there.
 							if (!dr.IsDBNull(j))
-								Marshal.WriteInt32(new IntPtr(fetBuf - 1), dr.GetInt32(j));
+								Marshal.WriteInt32(new IntPtr(fetBuf), dr.GetInt32(j));
+							fetBuf += 4;
 						}
 						else
 						{
