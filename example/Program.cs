@@ -1,5 +1,5 @@
 // Does the host's part: calls each job of CSqlClient once, as the native SQL editing tool does.
-// Usage: mono example.exe CONNSTR STATEMENT LAYOUT [VALUE...]
+// Usage: mono Example.exe CONNSTR STATEMENT LAYOUT [VALUE...]
 // LAYOUT is the column widths as Define takes them (0 for an int), e.g. 0,20; VALUEs are bound.
 using System;
 using System.Data.SqlClient;
