@@ -239,18 +239,19 @@ namespace Stubs
 				w.Write((byte)0xD1);
 				for (int i = 0; i < r.FieldCount; i++)
 				{
-					string val = r.IsDBNull(i)? null : Convert.ToString(r.GetValue(i));
+					object val = r.GetValue(i);
 					if (isInt[i])
 					{
-						w.Write((byte)((val == null)? 0 : 4));
-						if (val != null) w.Write(Convert.ToInt32(r.GetValue(i)));
+						w.Write((byte)((val is DBNull)? 0 : 4));
+						if (!(val is DBNull)) w.Write(Convert.ToInt32(val));
 					}
-					else if (val == null)
+					else if (val is DBNull)
 						w.Write((ushort)0xFFFF);
 					else
 					{
-						w.Write((ushort)(val.Length * 2));
-						w.Write(val.ToCharArray());
+						string str = Convert.ToString(val);
+						w.Write((ushort)(str.Length * 2));
+						w.Write(str.ToCharArray());
 					}
 				}
 			}
