@@ -400,6 +400,7 @@ namespace SqlAssist
 		public int SynCheck(string stmText, int buf, int bufLen)
 		{
 			int errCnt = 0;
+			int len;
 			SqlError err;
 			
 			SqlConnection conn0 = conn;
@@ -418,7 +419,8 @@ namespace SqlAssist
 			{
 				errCnt = e.Errors.Count;
 				// Each entry is a 4-byte line number followed by a zero-terminated message; a zero
-				// line number ends the list.
+				// line number ends the list, and its 4 bytes are kept free.
+				bufLen -= 4;
 				for (int i = 0; i < errCnt; i++)
 				{
 					err = e.Errors[i];
@@ -426,10 +428,11 @@ namespace SqlAssist
 					buf += 4;
 					bufLen -= 4;
 					StrToBuf(err.Message, buf, bufLen);
-					buf += err.Message.Length + 1;
-					bufLen -= err.Message.Length + 1;
+					len = Math.Min(err.Message.Length, bufLen - 1) + 1;
+					buf += len;
+					bufLen -= len;
 					
-					if (bufLen < 4) break;
+					if (bufLen < 5) break;
 				}
 				Marshal.WriteInt32(new IntPtr(buf), 0);
 			}
@@ -439,9 +442,9 @@ namespace SqlAssist
 				errCnt = 1;
 				Marshal.WriteInt32(new IntPtr(buf), 1);
 				buf += 4;
-				bufLen -= 4;
+				bufLen -= 8;
 				StrToBuf(e.Message, buf, bufLen);
-				buf += e.Message.Length + 1;
+				buf += Math.Min(e.Message.Length, bufLen - 1) + 1;
 				Marshal.WriteInt32(new IntPtr(buf), 0);
 			}
 

@@ -106,9 +106,13 @@ public class CSqlClientTests
 		Assert.Equal(new object[] { 2, "no such column: nme", 0 }, new object[] { Int(buf), Str(buf + 4), Int(buf + 24) });
 		Assert.Equal(7, FetchInt(cli, "select id from c"));
 		
+		// A cut message leaves room for the ending zero.
+		Assert.Equal(1, cli.SynCheck("select nme from c", buf, 16));
+		Assert.Equal(new object[] { "no such", 0 }, new object[] { Str(buf + 4), Int(buf + 12) });
+		
 		// Without a connection, the client's own error stands on line 1.
-		Assert.Equal(1, new CSqlClient().SynCheck("select 1", buf, 256));
-		Assert.Equal(1, Int(buf));
+		Assert.Equal(1, new CSqlClient().SynCheck("select 1", buf, 16));
+		Assert.Equal(new object[] { 1, 0 }, new object[] { Int(buf), Int(buf + 12) });
 	}
 	
 	[Fact]
