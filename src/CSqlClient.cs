@@ -47,7 +47,7 @@ namespace SqlAssist
 		public CSqlClient()
 		{
 			comm = new SqlCommand();
-			comm.CommandType = System.Data.CommandType.Text;
+			comm.CommandType = CommandType.Text;
 		}
 		
 		~CSqlClient()
@@ -124,13 +124,13 @@ namespace SqlAssist
 			{
 				if (!IsEdit(wnd))
 				{
-					return (byte)0;
+					return 0;
 				}
 				
 				conn = (SqlConnection)GetFieldValue(curEdit, "m_connection", ref fi);
 				if (conn == null)
 				{
-					return (byte)0;
+					return 0;
 				}
 				
 				return (conn.State == ConnectionState.Open)? (byte)1 : (byte)0;
