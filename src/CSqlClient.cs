@@ -246,7 +246,7 @@ namespace SqlAssist
 				defBuf = buf;
 				defRowSize = rowSize;
 			}
-			if (defCnt >= 4) return;
+			if (defCnt >= defArr.Length) return;
 			defArr[defCnt] = colSize;
 			defCnt++;
 		}
