@@ -280,14 +280,15 @@ namespace SqlAssist
 		/// <summary>
 		/// Copies the ANSI bytes, truncated to bufLen - 1 and always followed by a zero byte. With
 		/// bufLen 10 and a 15-byte string, 9 bytes and a terminator are written, so bufLen must be
-		/// at least 1.
+		/// at least 1. Returns the bytes copied, not counting the terminator.
 		/// </summary>
-		private void StrToBuf(SqlString str, int buf, int bufLen)
+		private int StrToBuf(SqlString str, int buf, int bufLen)
 		{
 			byte[] data = str.GetNonUnicodeBytes();
 			int len = Math.Min(data.Length, bufLen - 1);
 			Marshal.Copy(data, 0, new IntPtr(buf), len);
 			Marshal.WriteByte(new IntPtr(buf + len), 0);
+			return len;
 		}
 
 		public int Fetch(int cnt)
@@ -427,8 +428,7 @@ namespace SqlAssist
 					Marshal.WriteInt32(new IntPtr(buf), err.LineNumber);
 					buf += 4;
 					bufLen -= 4;
-					StrToBuf(err.Message, buf, bufLen);
-					len = Math.Min(err.Message.Length, bufLen - 1) + 1;
+					len = StrToBuf(err.Message, buf, bufLen) + 1;
 					buf += len;
 					bufLen -= len;
 					
@@ -443,8 +443,7 @@ namespace SqlAssist
 				Marshal.WriteInt32(new IntPtr(buf), 1);
 				buf += 4;
 				bufLen -= 8;
-				StrToBuf(e.Message, buf, bufLen);
-				buf += Math.Min(e.Message.Length, bufLen - 1) + 1;
+				buf += StrToBuf(e.Message, buf, bufLen) + 1;
 				Marshal.WriteInt32(new IntPtr(buf), 0);
 			}
 
